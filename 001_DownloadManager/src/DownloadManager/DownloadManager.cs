@@ -120,7 +120,7 @@ namespace DownloadManagerLib
                     currentDownloadItem.Status = DownloadStatus.Pending;
 
                     // wait for a task to finish
-                    var toWaitTask = await TaskEx.WhenAny(task);
+                    var toWaitTask = await Task.WhenAny(task);
                 }
 
                 // we got here if we need to download (not only queue)
