@@ -137,7 +137,7 @@ namespace DownloadManagerLib
                     try
                     {
                         // send
-                        result_ = await ImmediatlyDownloadFileAsync(URL, new CancellationToken(), currentDownloadItem);
+                        result_ = await ImmediatlyDownloadFileAsync(URL, cancellationToken, currentDownloadItem);
 
                         //set status
                         currentDownloadItem.Status = DownloadStatus.Completed;
@@ -281,33 +281,25 @@ namespace DownloadManagerLib
                 if (BindedDownloadItem != null)
                     wc.DownloadProgressChanged += DownloadProgressChanged_;
 
-                // Get data STREAM
-                Stream _DataStream = await wc.OpenReadTaskAsync(URL);
+                // Get binary data (the call that raises DownloadProgressChanged)
+                Task<byte[]> _DataTask = wc.DownloadDataTaskAsync(URL);
 
-                // Convert to binary data
-                byte[] _DataBytes = this.ConvertStreamToByteArray(_DataStream);
-                //Return to caller
-                return _DataBytes;
+                // on cancellation, stop reporting progress to the item and abort the transfer
+                using (cancellationToken.Register(() => { wc.DownloadProgressChanged -= DownloadProgressChanged_; wc.CancelAsync(); }))
+                {
+                    //Return to caller
+                    return await _DataTask;
+                }
+            }
+            catch (WebException) when (cancellationToken.IsCancellationRequested)
+            {
+                // WebClient reports a transfer cancelled before its answer as a WebException
+                throw new OperationCanceledException(cancellationToken);
             }
             finally
             {
             }
         }
-
-        /// <summary>
-        /// Converts a stream into a byte[] array. 
-        /// </summary>
-        /// <param name="stream"></param>
-        /// <returns></returns>
-        private byte[] ConvertStreamToByteArray(Stream stream)
-        {
-            using (MemoryStream memStream = new MemoryStream())
-            {
-                stream.CopyTo(memStream);
-                return memStream.ToArray();
-            }
-        }
-
 
         // v 0.2 
         private void RaiseTotalQueuedDownloadsCountChanged()
