@@ -54,6 +54,14 @@ public class DownloadManagerTests
         return new Uri(prefix + "slow.bin");
     }
 
+    // a UI thread's context: what is posted to it waits for the thread, which a blocking call holds
+    private class BlockedUiThread : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+        }
+    }
+
     [Fact]
     public async Task QueuedDownloadsRunOneAtATime()
     {
@@ -90,11 +98,15 @@ public class DownloadManagerTests
         {
             if (e.PropertyName == "ReadableStatus")
                 lock (statuses) statuses.Add(item.ReadableStatus);
+            // a slow listener, as a screen is: reports still in hand when the transfer ends must not undo Completed
+            if (e.PropertyName == "Percent")
+                Thread.Sleep(20);
         };
 
         await download;
-        Assert.Equal(DownloadStatus.Completed, item.Status);
         Assert.True(SpinWait.SpinUntil(() => item.Percent == 100, 5000));
+        Thread.Sleep(200);
+        Assert.Equal(DownloadStatus.Completed, item.Status);
         lock (statuses)
         {
             Assert.Contains(statuses, status => status.StartsWith("Downloading... ") && status != "Downloading... 0%" && status != "Downloading... 100%");
@@ -129,6 +141,17 @@ public class DownloadManagerTests
         manager.UpdateDownloadItemStatus("slow", DownloadStatus.Cancelled);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download);
         Assert.Equal(0, item.Percent);
+        Assert.Equal(DownloadStatus.Cancelled, item.Status);
+
+        // cancelled by the app as it exits, not by the user: the item keeps its progress, to be re-started
+        var exiting = new CancellationTokenSource();
+        Task<byte[]> unmarked = manager.QueueDownloadFileAsync(StartSlowServer(), null, "exiting", null, exiting.Token);
+        Assert.True(SpinWait.SpinUntil(() => manager.DownloadItems[1].Percent > 0, 5000));
+        exiting.Cancel();
+        Assert.Same(unmarked, await Task.WhenAny(unmarked, Task.Delay(5000)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => unmarked);
+        Assert.Equal(DownloadStatus.Downloading, manager.DownloadItems[1].Status);
+        Assert.True(manager.DownloadItems[1].Percent > 0);
 
         var immediate = new CancellationTokenSource(100);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => manager.ImmediatlyDownloadFileAsync(StartSlowServer(), immediate.Token));
@@ -145,6 +168,21 @@ public class DownloadManagerTests
             Assert.Equal(5000, new BinaryReader(stream).ReadBytes(10000).Length);
         }
         Assert.Empty(manager.DownloadItems);
+
+        // called on a UI thread, the call must not wait for its own thread
+        SynchronizationContext context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(new BlockedUiThread());
+        try
+        {
+            using (Stream stream = manager.ImmediatlyDownloadFile(file, 5000))
+            {
+                Assert.NotNull(stream);
+            }
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
+        }
 
         Assert.Null(manager.ImmediatlyDownloadFile(new Uri(Path.Combine(Path.GetTempPath(), "missing-" + Guid.NewGuid()))));
         Assert.Null(manager.ImmediatlyDownloadFile(StartSlowServer(), 100));

@@ -150,17 +150,19 @@ namespace DownloadManagerLib
                         {
                             currentDownloadItem.Percent = 0;
                             currentDownloadItem.Status = DownloadStatus.Cancelled;
-
-                            throw;
                         }
+
+                        throw;
                     }
                 }
                 return result_;
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 // v0.2 - set status downloadfailed, to give support for updating database with stuff.
-                currentDownloadItem.Status = DownloadStatus.Failed;
+                // a cancelled download is no failure: it keeps its status (Cancelled, or Downloading to be re-started)
+                if (!(e is OperationCanceledException))
+                    currentDownloadItem.Status = DownloadStatus.Failed;
 
                 // we do not want to consume the exception here, send it to the client.. pass it on:
                 throw;
@@ -222,7 +224,8 @@ namespace DownloadManagerLib
                     wc.OpenReadCompleted -= openReadCompletedDel;
                 };
             wc.OpenReadCompleted += openReadCompletedDel;
-            wc.OpenReadAsync(URL, Signal);
+            // started off the caller's thread: a UI thread's context would get the completion, and this thread blocks below
+            Task.Run(() => wc.OpenReadAsync(URL, Signal)).GetAwaiter().GetResult();
             // Wait until complete
             if (pTimeout == -1)
                 Signal.WaitOne();
@@ -261,17 +264,23 @@ namespace DownloadManagerLib
         private async Task<byte[]> ImmediatlyDownloadFileAsync(Uri URL, CancellationToken cancellationToken, DownloadItem BindedDownloadItem)
         {
             DownloadProgressChangedEventHandler DownloadProgressChanged_ = null;
+            bool TransferEnded = false;
             if (BindedDownloadItem != null)
             {
+                // reports come on worker threads, some after the transfer has ended: those must not set the status back
                 DownloadProgressChanged_ = (sender, e) =>
                 {
-                    if (e.ProgressPercentage > BindedDownloadItem.Percent)
+                    lock (BindedDownloadItem)
                     {
-                        BindedDownloadItem.Percent = e.ProgressPercentage;
-                        BindedDownloadItem.Status = DownloadStatus.Downloading;
+                        if (e.ProgressPercentage > BindedDownloadItem.Percent)
+                        {
+                            BindedDownloadItem.Percent = e.ProgressPercentage;
+                            if (!TransferEnded)
+                                BindedDownloadItem.Status = DownloadStatus.Downloading;
+                        }
+                        else if (e.ProgressPercentage < BindedDownloadItem.Percent && !TransferEnded)
+                            BindedDownloadItem.Status = DownloadStatus.Resuming;
                     }
-                    else if (e.ProgressPercentage < BindedDownloadItem.Percent)
-                        BindedDownloadItem.Status = DownloadStatus.Resuming;
                 };
             }
 
@@ -298,6 +307,14 @@ namespace DownloadManagerLib
             }
             finally
             {
+                // waits for a report still in hand
+                if (BindedDownloadItem != null)
+                {
+                    lock (BindedDownloadItem)
+                    {
+                        TransferEnded = true;
+                    }
+                }
             }
         }
 
