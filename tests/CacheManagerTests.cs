@@ -80,6 +80,7 @@ public class CacheManagerTests
             Assert.Equal(bytes, new BinaryReader(file).ReadBytes(10));
         }
         Assert.True(_Cache.ContainsCacheValue("bytes.xap"));
+        Assert.Equal(bytes, _Cache.ReadFromCache<byte[]>("bytes.xap"));
     }
 
     [Fact]

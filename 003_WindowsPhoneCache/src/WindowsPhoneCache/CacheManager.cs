@@ -136,6 +136,12 @@ namespace WindowsPhoneCache
         {
             using (var readFile = _IsolatedStorage.OpenFile(getCacheFileNameByCacheKey(cacheKey), FileMode.Open, FileAccess.Read))
             {
+                // byte[] data was written as a direct binary dump
+                if (typeof(T) == typeof(byte[]))
+                {
+                    return (T)(object)new BinaryReader(readFile).ReadBytes((int)readFile.Length);
+                }
+
                 var serializer = new SharpSerializer();
                 object value = serializer.Deserialize(readFile);
                 return (T)value;
