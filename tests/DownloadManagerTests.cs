@@ -133,12 +133,16 @@ public class DownloadManagerTests
         var cancellation = new CancellationTokenSource();
         Task<byte[]> download = manager.QueueDownloadFileAsync(StartSlowServer(), null, "slow", null, cancellation.Token);
         DownloadItem item = manager.DownloadItems[0];
+        // a slow listener: the report in hand ends after the user's Cancelled mark
+        item.PropertyChanged += (s, e) =>
+        {
+            if (e.PropertyName == "Percent")
+                Thread.Sleep(100);
+        };
         Assert.True(SpinWait.SpinUntil(() => item.Percent > 0, 5000));
 
-        // progress reports come on worker threads here, not on the phone's UI thread:
-        // the token goes first, so that no report lands after the Cancelled mark
-        cancellation.Cancel();
         manager.UpdateDownloadItemStatus("slow", DownloadStatus.Cancelled);
+        cancellation.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => download);
         Assert.Equal(0, item.Percent);
         Assert.Equal(DownloadStatus.Cancelled, item.Status);

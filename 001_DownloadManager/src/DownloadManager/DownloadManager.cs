@@ -267,7 +267,7 @@ namespace DownloadManagerLib
             bool TransferEnded = false;
             if (BindedDownloadItem != null)
             {
-                // reports come on worker threads, some after the transfer has ended: those must not set the status back
+                // reports come on worker threads, some after the user's Cancelled mark or the transfer's end: those must not set the status back
                 DownloadProgressChanged_ = (sender, e) =>
                 {
                     lock (BindedDownloadItem)
@@ -275,10 +275,10 @@ namespace DownloadManagerLib
                         if (e.ProgressPercentage > BindedDownloadItem.Percent)
                         {
                             BindedDownloadItem.Percent = e.ProgressPercentage;
-                            if (!TransferEnded)
+                            if (!TransferEnded && BindedDownloadItem.Status != DownloadStatus.Cancelled)
                                 BindedDownloadItem.Status = DownloadStatus.Downloading;
                         }
-                        else if (e.ProgressPercentage < BindedDownloadItem.Percent && !TransferEnded)
+                        else if (e.ProgressPercentage < BindedDownloadItem.Percent && !TransferEnded && BindedDownloadItem.Status != DownloadStatus.Cancelled)
                             BindedDownloadItem.Status = DownloadStatus.Resuming;
                     }
                 };
