@@ -120,7 +120,7 @@ namespace DownloadManagerLib
                     currentDownloadItem.Status = DownloadStatus.Pending;
 
                     // wait for a task to finish
-                    var toWaitTask = await Task.WhenAny(task);
+                    await Task.WhenAny(task);
                 }
 
                 // we got here if we need to download (not only queue)
@@ -192,7 +192,7 @@ namespace DownloadManagerLib
         /// <returns></returns>
         public System.IO.Stream ImmediatlyDownloadFile(Uri URL)
         {
-            return ImmediatlyDownloadFile(URL, -1);
+            return ImmediatlyDownloadFile(URL, Timeout.Infinite);
         }
         public System.IO.Stream ImmediatlyDownloadFile(Uri URL,int pTimeout)
         {
@@ -227,7 +227,7 @@ namespace DownloadManagerLib
             // started off the caller's thread: a UI thread's context would get the completion, and this thread blocks below
             Task.Run(() => wc.OpenReadAsync(URL, Signal)).GetAwaiter().GetResult();
             // Wait until complete
-            if (pTimeout == -1)
+            if (pTimeout == Timeout.Infinite)
                 Signal.WaitOne();
             else
                 Signal.WaitOne(pTimeout);
