@@ -103,7 +103,7 @@ namespace DownloadManagerLib
 
             try
             {
-                byte[] result_ = null;
+                byte[] downloadedData = null;
 
                 // check if we do not reach the limit queue.
                 // if we do, just wait and execute the task when the queue is available.
@@ -137,7 +137,7 @@ namespace DownloadManagerLib
                     try
                     {
                         // send
-                        result_ = await ImmediatlyDownloadFileAsync(URL, cancellationToken, currentDownloadItem);
+                        downloadedData = await ImmediatlyDownloadFileAsync(URL, cancellationToken, currentDownloadItem);
 
                         //set status
                         currentDownloadItem.Status = DownloadStatus.Completed;
@@ -155,7 +155,7 @@ namespace DownloadManagerLib
                         throw;
                     }
                 }
-                return result_;
+                return downloadedData;
             }
             catch (Exception e)
             {
@@ -263,12 +263,12 @@ namespace DownloadManagerLib
         /// <returns></returns>
         private async Task<byte[]> ImmediatlyDownloadFileAsync(Uri URL, CancellationToken cancellationToken, DownloadItem BindedDownloadItem)
         {
-            DownloadProgressChangedEventHandler DownloadProgressChanged_ = null;
+            DownloadProgressChangedEventHandler downloadProgressChangedDel = null;
             bool TransferEnded = false;
             if (BindedDownloadItem != null)
             {
                 // reports come on worker threads, some after the user's Cancelled mark or the transfer's end: those must not set the status back
-                DownloadProgressChanged_ = (sender, e) =>
+                downloadProgressChangedDel = (sender, e) =>
                 {
                     lock (BindedDownloadItem)
                     {
@@ -288,16 +288,16 @@ namespace DownloadManagerLib
             {
                 WebClient wc = new WebClient();
                 if (BindedDownloadItem != null)
-                    wc.DownloadProgressChanged += DownloadProgressChanged_;
+                    wc.DownloadProgressChanged += downloadProgressChangedDel;
 
                 // Get binary data (the call that raises DownloadProgressChanged)
-                Task<byte[]> _DataTask = wc.DownloadDataTaskAsync(URL);
+                Task<byte[]> dataTask = wc.DownloadDataTaskAsync(URL);
 
                 // on cancellation, stop reporting progress to the item and abort the transfer
-                using (cancellationToken.Register(() => { wc.DownloadProgressChanged -= DownloadProgressChanged_; wc.CancelAsync(); }))
+                using (cancellationToken.Register(() => { wc.DownloadProgressChanged -= downloadProgressChangedDel; wc.CancelAsync(); }))
                 {
                     //Return to caller
-                    return await _DataTask;
+                    return await dataTask;
                 }
             }
             catch (WebException) when (cancellationToken.IsCancellationRequested)
