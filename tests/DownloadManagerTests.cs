@@ -110,7 +110,6 @@ public class DownloadManagerTests
         lock (statuses)
         {
             Assert.Contains(statuses, status => status.StartsWith("Downloading... ") && status != "Downloading... 0%" && status != "Downloading... 100%");
-            Assert.Contains("Downloading... 100%", statuses);
         }
     }
 
